@@ -20,7 +20,7 @@ namespace EtalonDllCpy
             WriteMessage("Рабочий каталог " + workingDir, false);
             try
             {
-                if (File.Exists(workingDir + "\\" + upDllName))
+                if (File.Exists(Path.Combine(workingDir, upDllName)))
                 {
                     WriteMessage("Поиск каталога установки в реестре", false);
                     //ReadRegistry
@@ -60,15 +60,15 @@ namespace EtalonDllCpy
 
                                     //Makeing backup 
                                     WriteMessage("Осуществляется замена", false);
-                                    if (File.Exists(ipsPath + "\\" + upDllName))
+                                    if (File.Exists(Path.Combine(ipsPath, upDllName)))
                                     {
                                         string fileBekName = upDllName.Insert(upDllName.LastIndexOf(".dll"), 
                                             DateTime.Now.ToString("_yyyy-MM-dd_HH-mm-ss"));
-                                        File.Move(ipsPath + "\\" + upDllName, ipsPath + "\\" + fileBekName);
+                                        File.Move(Path.Combine(ipsPath, upDllName), Path.Combine(ipsPath, fileBekName));
                                     }
 
                                     //Copy new verion from work dir to ips path
-                                    File.Copy(workingDir + "\\" + upDllName, ipsPath + "\\" + upDllName);
+                                    File.Copy(Path.Combine(workingDir, upDllName), Path.Combine(ipsPath, upDllName));
                                     WriteMessage("Файл библиотеки успешно заменен", false);
 
                                     if (UnblockIPS(ipsPath, blockFileName))
@@ -132,14 +132,14 @@ namespace EtalonDllCpy
             {
                 WriteMessage("Осуществляется блокировка ИПС. Процесс блокировки" +
                     " может занять некоторое время...", false);
-                if (!File.Exists(workingDir + "\\" + blockFileName))
+                if (!File.Exists(Path.Combine(workingDir, blockFileName)))
                 {
                     WriteMessage("Файл блокировки не найден. Необходимо завершить работу ИПС вручную", true);
                     return false;
                 }
 
                 //Если уже заблокирована
-                if (File.Exists(ipsPath + "\\" + "UNITED_BD" + "\\DataBASE\\COMMON\\" + blockFileName))
+                if (File.Exists(Path.Combine(ipsPath, "UNITED_BD", "DataBASE", "COMMON", blockFileName)))
                 {
                     return true;
                 }
@@ -147,8 +147,8 @@ namespace EtalonDllCpy
                 {
                     try
                     {
-                        File.Copy(workingDir + "\\" + blockFileName,
-                            ipsPath + "\\" + "UNITED_BD" + "\\DataBASE\\COMMON\\" + blockFileName);
+                        File.Copy(Path.Combine(workingDir, blockFileName),
+                            Path.Combine(ipsPath, "UNITED_BD", "DataBASE", "COMMON", blockFileName));
 
                         Thread.Sleep(TimeSpan.FromSeconds(2 * 20.5));
                         return true;
@@ -174,9 +174,9 @@ namespace EtalonDllCpy
             WriteMessage("Снятие блокировки ИПС", false);
             try
             {
-                if (File.Exists(ipsPath + "\\" + "UNITED_BD" + "\\DataBASE\\COMMON\\" + blockFileName))
+                if (File.Exists(Path.Combine(ipsPath, "UNITED_BD", "DataBASE", "COMMON", blockFileName)))
                 {
-                    File.Delete(ipsPath + "\\" + "UNITED_BD" + "\\DataBASE\\COMMON\\" + blockFileName);
+                    File.Delete(Path.Combine(ipsPath, "UNITED_BD", "DataBASE", "COMMON", blockFileName));
                     return true;
                 }
             }
@@ -197,8 +197,8 @@ namespace EtalonDllCpy
                 WriteMessage("В процессе снятие блокировки ИПС произошла ошибка", true);
             }
 
-            WriteMessage("Удалите файл в ручную " + ipsPath + 
-                "\\" + "UNITED_BD" + "\\DataBASE\\COMMON\\" + blockFileName, true);
+            WriteMessage("Удалите файл в ручную " + 
+                Path.Combine(ipsPath, "UNITED_BD", "DataBASE", "COMMON", blockFileName), true);
             return false;
         }
 
@@ -214,9 +214,9 @@ namespace EtalonDllCpy
                     foreach (DriveInfo driver in drivers)
                     {
 
-                        if (Directory.Exists(driver.Name + "VALREVIA\\EKBD"))
+                        if (Directory.Exists(Path.Combine(driver.Name, "VALREVIA", "EKBD")))
                         {
-                            resDir = driver.Name + "VALREVIA\\EKBD";
+                            resDir = Path.Combine(driver.Name, "VALREVIA", "EKBD");
                             break;
                         }
                     }
@@ -290,14 +290,14 @@ namespace EtalonDllCpy
             string currentDate = DateTime.Now.Date.ToString("yyyy-MM-dd");
 
 
-                string logPath = Environment.CurrentDirectory + "\\logs";
+                string logPath = Path.Combine(Environment.CurrentDirectory, "logs");
                 if (!Directory.Exists(logPath))
                 {
                     Directory.CreateDirectory(logPath);
                 }
                 if (Directory.Exists(logPath))
                 {
-                    logPath = logPath + "\\" + currentDate + ".txt";
+                    logPath = Path.Combine(logPath, currentDate + ".txt");
                     //Попытка записи, до 10 раз
                     using (StreamWriter d = new StreamWriter(logPath, true, Encoding.UTF8))
                     {

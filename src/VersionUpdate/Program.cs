@@ -70,11 +70,6 @@ namespace EtalonDllCpy
                                     //Copy new verion from work dir to ips path
                                     File.Copy(Path.Combine(workingDir, upDllName), Path.Combine(ipsPath, upDllName));
                                     WriteMessage("Файл библиотеки успешно заменен", false);
-
-                                    if (UnblockIPS(ipsPath, blockFileName))
-                                    {
-                                        WriteMessage("ИПС разблокирована", false);
-                                    }
                                     break;
                                 }
                                 catch (UnauthorizedAccessException)
@@ -89,6 +84,11 @@ namespace EtalonDllCpy
                                 {
                                     WriteMessage("Произошла I/O ошибка", true);
                                 }
+                            }
+
+                            if (UnblockIPS(ipsPath, blockFileName))
+                            {
+                                WriteMessage("ИПС разблокирована", false);
                             }
 
                         }

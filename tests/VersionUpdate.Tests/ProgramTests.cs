@@ -98,6 +98,15 @@ namespace EtalonDllCpy.Tests
             Assert.False(File.Exists(lockFile));
             Assert.Contains("ИПС разблокирована", await output);
             AssertUpdated(install);
+
+            // Both tries fail when a backup of each coming second is already there: the lock still comes off.
+            File.WriteAllText(lockFile, "lock");
+            for (int s = 0; s < 10; s++)
+            {
+                File.WriteAllText(Path.Combine(install, DateTime.Now.AddSeconds(s).ToString("'igl_bd_'yyyy-MM-dd_HH-mm-ss'.dll'")), "");
+            }
+            Assert.Contains("Произошла I/O ошибка", Run());
+            Assert.False(File.Exists(lockFile));
         }
 
         [Fact]

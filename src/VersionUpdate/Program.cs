@@ -150,7 +150,7 @@ namespace EtalonDllCpy
                         File.Copy(Path.Combine(workingDir, blockFileName),
                             Path.Combine(ipsPath, "UNITED_BD", "DataBASE", "COMMON", blockFileName));
 
-                        Thread.Sleep(TimeSpan.FromSeconds(2 * 20.5));
+                        Thread.Sleep(TimeSpan.FromSeconds(41));
                         return true;
                     }
                     catch (Exception)

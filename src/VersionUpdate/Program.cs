@@ -299,13 +299,13 @@ namespace EtalonDllCpy
                 {
                     logPath = Path.Combine(logPath, currentDate + ".txt");
                     //Попытка записи, до 10 раз
-                    using (StreamWriter d = new StreamWriter(logPath, true, Encoding.UTF8))
+                    using (StreamWriter logWriter = new StreamWriter(logPath, true, Encoding.UTF8))
                     {
                         for (int i = 0; i < 10; i++)
                         {
                             try
                             {
-                                d.WriteLine(DateTime.Now.ToString() + "  " + message);
+                                logWriter.WriteLine(DateTime.Now.ToString() + "  " + message);
                                 break;
                             }
                             catch (Exception)
